@@ -463,7 +463,8 @@ namespace GameLauncher
                 }
 
                 string ext = Path.GetExtension(fileName).ToLowerInvariant();
-                if (ext == ".deps.json" || ext == ".runtimeconfig.json" || ext == ".pdb")
+                if (fileName.EndsWith(".deps.json", StringComparison.OrdinalIgnoreCase) ||
+                    fileName.EndsWith(".runtimeconfig.json", StringComparison.OrdinalIgnoreCase) || ext == ".pdb")
                 {
                     continue;
                 }

@@ -262,7 +262,7 @@ namespace GameLauncher
 
             if (_currentRemoteManifest.Files.Count(f => !string.IsNullOrWhiteSpace(f.RelativePath)) == 0)
             {
-                MessageBox.Show("The server manifest was parsed, but 0 files have a valid relative path.\nCheck http://203.0.113.10/patcher/manifest.json", "Manifest Path Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show($"The server manifest was parsed, but 0 files have a valid relative path.\nCheck {RemoteManifestUrl}", "Manifest Path Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 UpdateStatus("Path Parse Error", "0 file paths recognized in manifest", 0);
                 ActionButton.Content = "RETRY";
                 ActionButton.IsEnabled = true;

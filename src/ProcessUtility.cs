@@ -43,13 +43,16 @@ public static class ProcessUtility
 
         var batchPath = Path.Combine(Path.GetDirectoryName(currentExecutable) ?? string.Empty, "update_launcher.bat");
 
-        // Runs only after this process exits at line 63, so the two-second timeout is the only
-        // wait before del; if the exe is still locked, del and move fail and start relaunches the
-        // old file.
+        // The exe stays locked until this process exits, so del is retried once a second until the
+        // old file is gone; only then are the new file moved in and started.
         var script = $@"
 @echo off
-timeout /t 2 /nobreak > nul
-del ""{currentExecutable}""
+:retry
+del ""{currentExecutable}"" > nul 2>&1
+if exist ""{currentExecutable}"" (
+    timeout /t 1 /nobreak > nul
+    goto retry
+)
 move /y ""{tempLauncherPath}"" ""{currentExecutable}""
 start """" ""{currentExecutable}""
 del ""%~f0""
