@@ -437,12 +437,25 @@ namespace GameLauncher
 
             // Stage 5: Cleanup orphaned deprecated assets & Save Local Manifest
             UpdateStatus("Finalizing...", "Cleaning deprecated assets", 100);
-            await Task.Run(() => _patcher.CleanOrphanedFiles(_currentRemoteManifest));
+            try
+            {
+                await Task.Run(() => _patcher.CleanOrphanedFiles(_currentRemoteManifest));
 
-            // Overwrite local manifest cache
-            string localManifestPath = Path.Combine(_installDirectory, "local_manifest.json");
-            string manifestJson = System.Text.Json.JsonSerializer.Serialize(_currentRemoteManifest, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
-            await File.WriteAllTextAsync(localManifestPath, manifestJson, token);
+                // Overwrite local manifest cache
+                string localManifestPath = Path.Combine(_installDirectory, "local_manifest.json");
+                string manifestJson = System.Text.Json.JsonSerializer.Serialize(_currentRemoteManifest, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
+                await File.WriteAllTextAsync(localManifestPath, manifestJson, token);
+            }
+            catch (Exception ex)
+            {
+                UpdateStatus("Finalize Error", ex.Message, 0);
+                ActionButton.Content = "RETRY UPDATE";
+                ActionButton.IsEnabled = true;
+                RepairButton.IsEnabled = true;
+                BrowseFolderButton.IsEnabled = true;
+                _isPatching = false;
+                return;
+            }
 
             // --- COMPLETE ---
             UpdateStatus("Ready to Play", "All files up to date.", 100);

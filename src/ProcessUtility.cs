@@ -44,9 +44,11 @@ public static class ProcessUtility
         var batchPath = Path.Combine(Path.GetDirectoryName(currentExecutable) ?? string.Empty, "update_launcher.bat");
 
         // The exe stays locked until this process exits, so del is retried once a second until the
-        // old file is gone; only then are the new file moved in and started.
+        // old file is gone; only then are the new file moved in and started. The file is written as
+        // UTF-8, so chcp switches the console to UTF-8 before any path is read.
         var script = $@"
 @echo off
+chcp 65001 > nul
 :retry
 del ""{currentExecutable}"" > nul 2>&1
 if exist ""{currentExecutable}"" (
