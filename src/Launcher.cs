@@ -56,27 +56,27 @@ namespace GameLauncher
             var root = doc.RootElement;
             var manifest = new GameManifest();
 
-            if (root.TryGetProperty("launcher_version", out var lv))
-                manifest.LauncherVersion = lv.GetString() ?? string.Empty;
+            if (root.TryGetProperty("launcher_version", out var launcherVersion))
+                manifest.LauncherVersion = launcherVersion.GetString() ?? string.Empty;
             if (root.TryGetProperty("version", out var version) && string.IsNullOrEmpty(manifest.LauncherVersion))
                 manifest.LauncherVersion = version.GetString() ?? string.Empty;
-            if (root.TryGetProperty("launcher_download_url", out var ldu))
-                manifest.LauncherDownloadUrl = ldu.GetString() ?? string.Empty;
+            if (root.TryGetProperty("launcher_download_url", out var launcherDownloadUrl))
+                manifest.LauncherDownloadUrl = launcherDownloadUrl.GetString() ?? string.Empty;
             if (root.TryGetProperty("executable", out var exec))
                 manifest.Executable = exec.GetString() ?? "Turf Kings.exe";
-            if (root.TryGetProperty("patch_notes", out var pn))
-                manifest.PatchNotes = pn.GetString() ?? string.Empty;
-            if (root.TryGetProperty("patchNotes", out var pn2) && string.IsNullOrEmpty(manifest.PatchNotes))
-                manifest.PatchNotes = pn2.GetString() ?? string.Empty;
+            if (root.TryGetProperty("patch_notes", out var patchNotes))
+                manifest.PatchNotes = patchNotes.GetString() ?? string.Empty;
+            if (root.TryGetProperty("patchNotes", out var camelCasePatchNotes) && string.IsNullOrEmpty(manifest.PatchNotes))
+                manifest.PatchNotes = camelCasePatchNotes.GetString() ?? string.Empty;
 
             if (root.TryGetProperty("alert", out var alertEl) && alertEl.ValueKind == JsonValueKind.Object)
             {
                 manifest.Alert = JsonSerializer.Deserialize<AlertInfo>(alertEl.GetRawText(), options);
             }
 
-            if (root.TryGetProperty("screenshots", out var ss) && ss.ValueKind == JsonValueKind.Array)
+            if (root.TryGetProperty("screenshots", out var screenshots) && screenshots.ValueKind == JsonValueKind.Array)
             {
-                foreach (var item in ss.EnumerateArray())
+                foreach (var item in screenshots.EnumerateArray())
                 {
                     if (item.ValueKind == JsonValueKind.String)
                     {
@@ -135,18 +135,18 @@ namespace GameLauncher
                 }
                 else if (keyLower.Contains("size") || keyLower.Contains("bytes") || keyLower == "length")
                 {
-                    if (prop.Value.ValueKind == JsonValueKind.Number && prop.Value.TryGetInt64(out var sVal))
-                        size = sVal;
-                    else if (prop.Value.ValueKind == JsonValueKind.String && long.TryParse(prop.Value.GetString(), out var sIntVal))
-                        size = sIntVal;
+                    if (prop.Value.ValueKind == JsonValueKind.Number && prop.Value.TryGetInt64(out var sizeValue))
+                        size = sizeValue;
+                    else if (prop.Value.ValueKind == JsonValueKind.String && long.TryParse(prop.Value.GetString(), out var parsedSize))
+                        size = parsedSize;
                 }
                 else if (keyLower.Contains("path") || keyLower.Contains("name") || keyLower.Contains("file") || keyLower == "url")
                 {
                     if (prop.Value.ValueKind == JsonValueKind.String)
                     {
-                        var path_val = prop.Value.GetString() ?? string.Empty;
-                        if (!string.IsNullOrWhiteSpace(path_val))
-                            path = path_val;
+                        var pathValue = prop.Value.GetString() ?? string.Empty;
+                        if (!string.IsNullOrWhiteSpace(pathValue))
+                            path = pathValue;
                     }
                 }
             }
@@ -276,12 +276,12 @@ namespace GameLauncher
             }
 
             var localFileLookup = new Dictionary<string, ManifestFileEntry>(StringComparer.OrdinalIgnoreCase);
-            string localStateTrackerPath = Path.Combine(_installDirectory, "local_manifest.json");
-            if (!forceFullScan && File.Exists(localStateTrackerPath))
+            string localManifestPath = Path.Combine(_installDirectory, "local_manifest.json");
+            if (!forceFullScan && File.Exists(localManifestPath))
             {
                 try
                 {
-                    string localJson = await File.ReadAllTextAsync(localStateTrackerPath, cancellationToken);
+                    string localJson = await File.ReadAllTextAsync(localManifestPath, cancellationToken);
                     var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
                     var localManifest = JsonSerializer.Deserialize<GameManifest>(localJson, options);
                     if (localManifest?.Files != null)
