@@ -42,7 +42,7 @@ namespace GameLauncher
                 Path.GetDirectoryName(Environment.ProcessPath) ?? AppDomain.CurrentDomain.BaseDirectory, 
                 "launcher_crash.log");
 
-            string logContent = $"[{DateTime.UtcNow}] {title}:{Environment.NewLine}{ex.ToString()}";
+            string logContent = $"[{DateTime.UtcNow}] {title}:{Environment.NewLine}{ex}";
 
             try
             {

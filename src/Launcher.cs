@@ -93,8 +93,7 @@ namespace GameLauncher
                 {
                     foreach (var prop in filesElement.EnumerateObject())
                     {
-                        string key = prop.Name;
-                        var fileEntry = ParseEntryObject(prop.Value, key);
+                        var fileEntry = ParseEntryObject(prop.Value, prop.Name);
 
                         if (!string.IsNullOrWhiteSpace(fileEntry.RelativePath))
                             manifest.Files.Add(fileEntry);
@@ -269,10 +268,8 @@ namespace GameLauncher
             var remoteFileLookup = new Dictionary<string, ManifestFileEntry>(StringComparer.OrdinalIgnoreCase);
             foreach (var file in remoteManifest.Files)
             {
-                string normalizedPath = file.RelativePath;
-                if (string.IsNullOrWhiteSpace(normalizedPath)) continue;
-                file.RelativePath = normalizedPath;
-                remoteFileLookup[normalizedPath] = file;
+                if (string.IsNullOrWhiteSpace(file.RelativePath)) continue;
+                remoteFileLookup[file.RelativePath] = file;
             }
 
             var localFileLookup = new Dictionary<string, ManifestFileEntry>(StringComparer.OrdinalIgnoreCase);
@@ -288,9 +285,8 @@ namespace GameLauncher
                     {
                         foreach (var file in localManifest.Files)
                         {
-                            string normalizedPath = file.RelativePath;
-                            if (!string.IsNullOrWhiteSpace(normalizedPath))
-                                localFileLookup[normalizedPath] = file;
+                            if (!string.IsNullOrWhiteSpace(file.RelativePath))
+                                localFileLookup[file.RelativePath] = file;
                         }
                     }
                 }
@@ -427,7 +423,7 @@ namespace GameLauncher
                     validFiles.Add(f.RelativePath);
             }
 
-            string? currentExeName = Path.GetFileNameWithoutExtension(Path.GetFileName(Environment.ProcessPath ?? Process.GetCurrentProcess().MainModule?.FileName ?? string.Empty));
+            string? currentExeName = Path.GetFileNameWithoutExtension(Environment.ProcessPath ?? Process.GetCurrentProcess().MainModule?.FileName ?? string.Empty);
             var protectedFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             {
                 "local_manifest.json",
